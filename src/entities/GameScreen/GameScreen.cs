@@ -95,6 +95,7 @@ public partial class GameScreen : GameBase
 
 	public override void _Ready(){
 		base._Ready();
+		potentialEnemies ??= new EnemyRes[]{GD.Load<EnemyRes>("res://entities/enemies/res/enemy_melee.tres"), GD.Load<EnemyRes>("res://entities/enemies/res/enemy_ranged.tres"), GD.Load<EnemyRes>("res://entities/enemies/res/enemy_tall.tres")};
 
 		loadStartTime = Utility.GetTimestampUs();
 		GD.Print("Starting game screen, " + loadStartTime);
