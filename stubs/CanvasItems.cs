@@ -83,7 +83,9 @@ public class GpuParticles2D : Node2D
 
 public class AudioStreamPlayer : Node
 {
-    public void Play(float fromPosition = 0) => GD.Print("sound: " + Name);
+    public string Bus { get; set; } = "Master";
+
+    public void Play(float fromPosition = 0) => GD.Print("sound: " + Name + " on bus " + Bus);
 }
 
 public static class AudioServer
@@ -97,11 +99,6 @@ public class InputEvent
 {
     public bool Pressed { get; init; }
     public bool IsPressed() => Pressed;
-}
-
-public class InputEventKey : InputEvent
-{
-    public long PhysicalKeycode { get; init; }
 }
 
 public class InputEventMouseButton : InputEvent

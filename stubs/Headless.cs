@@ -198,7 +198,7 @@ public static class Headless
         foreach (var (action, key) in actionKeys)
             if (key == code)
                 JustPressed.Add(action);
-        RunFrame(new InputEventKey { PhysicalKeycode = code, Pressed = true });
+        RunFrame(new InputEvent { Pressed = true });
     }
 
     private static Node Find(string path)

@@ -194,8 +194,7 @@ public class Node : GodotObject
         for (int i = 0; i < steps.Length && node != null; i++)
         {
             string step = steps[i];
-            Node next = step == ".." ? node.parent
-                : step.StartsWith("%") ? node.SubtreePreOrder().Skip(1).FirstOrDefault(n => n.name == step.Substring(1))
+            Node next = step.StartsWith("%") ? node.SubtreePreOrder().Skip(1).FirstOrDefault(n => n.name == step.Substring(1))
                 : node.children.FirstOrDefault(n => n.name == step);
             if (next == null && make)
             {

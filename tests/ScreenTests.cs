@@ -60,7 +60,7 @@ public class ScreenTests
     {
         var play = new Play();
 
-        Assert.EndsWith("audio bus 1 muted: True\nsound: SFXUIClick\n", play.Do("key M"));
+        Assert.EndsWith("audio bus 1 muted: True\nsound: SFXUIClick on bus SFX\n", play.Do("key M"));
         Assert.Contains("audio bus 1 muted: False", play.Do("key M"));
         Assert.Contains("audio bus 2 muted: True", play.Do("key N"));
     }

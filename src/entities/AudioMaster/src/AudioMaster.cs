@@ -1,7 +1,8 @@
 using Godot;
 
-// Maps every sound the game plays to a player of that name.
-// The players hold no stream yet: the sound files are still missing.
+// Maps every sound the game plays to a player of that name, on the effects bus
+// (bus 2 of default_bus_layout.tres, which N mutes). The players hold no stream yet:
+// the sound files are still missing.
 public partial class AudioMaster : AudioMasterBase
 {
 	private static readonly string[] soundNames = {
@@ -14,7 +15,7 @@ public partial class AudioMaster : AudioMasterBase
 		base._Ready();
 		foreach (string soundName in soundNames)
 		{
-			AddChild(new AudioStreamPlayer { Name = soundName });
+			AddChild(new AudioStreamPlayer { Name = soundName, Bus = "SFX" });
 			LoadAndMapAudio(soundName, soundName);
 		}
 	}
