@@ -51,6 +51,7 @@ public class AnimatedSprite2D : Node2D
     private string animation = "";
     private bool playing;
     private double elapsed;
+    private double? oneShotLength;
 
     public void Play(string name)
     {
@@ -59,16 +60,16 @@ public class AnimatedSprite2D : Node2D
         animation = name;
         playing = true;
         elapsed = 0;
+        oneShotLength = SpriteFrames?.OneShotLength(name);
     }
 
     // A non-looping animation ends after its frames' durations at its speed; a looping one never does.
     internal override void EngineProcess(double delta)
     {
-        double? length = SpriteFrames?.OneShotLength(animation);
-        if (!playing || length == null)
+        if (!playing || oneShotLength == null)
             return;
         elapsed += delta;
-        if (elapsed < length)
+        if (elapsed < oneShotLength)
             return;
         playing = false;
         EmitSignal("animation_finished");
