@@ -45,8 +45,10 @@ public class EnemyTurnTests
         Assert.Contains("sound: SFXGameLoss", printed);
         Assert.Equal(GameScreen.GameState.gameOver, play.Screen.currentGameState);
         Assert.True(((CanvasItem)play.Node("GameUI/mcRoot/ccGameOver")).Visible);
-        Assert.Contains("you reached level 1!", play.Text("mcRoot/ccGameOver/mcGameOver/mcContent/Label"));
+        Assert.Contains("you reached level 1!\nBetter luck next time!\n\nPress [R] to start again", play.Text("mcRoot/ccGameOver/mcGameOver/mcContent/Label"));
         Assert.False(Shown(play, "tr1_full"));
+        Assert.DoesNotContain("SFXAbilityStand", play.Do("click GameUI/btnSkip", "wait 2"));
+        Assert.Equal(GameScreen.GameState.gameOver, play.Screen.currentGameState);
 
         play.Do("key R", "wait 0.1");
         Assert.False(((CanvasItem)play.Node("GameUI/mcRoot/ccGameOver")).Visible);

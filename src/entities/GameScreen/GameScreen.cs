@@ -664,7 +664,7 @@ public partial class GameScreen : GameBase
 
 	public void AbilitySkipTurn()
 	{
-		if(IsTransactionHappening())
+		if(IsTransactionHappening() || currentGameState != GameState.playingPlayer)
 		{
 			return;
 		}
@@ -675,7 +675,7 @@ public partial class GameScreen : GameBase
 
 	public void AbilityCastCross()
 	{
-		if(IsTransactionHappening()) {
+		if(IsTransactionHappening() || currentGameState != GameState.playingPlayer) {
 			return;
 		}
 		if(playerEnergy < 60){
@@ -734,7 +734,7 @@ public partial class GameScreen : GameBase
 
 	public void AbilityCastDiagonals()
 	{
-		if(IsTransactionHappening()) {
+		if(IsTransactionHappening() || currentGameState != GameState.playingPlayer) {
 			return;
 		}
 		if(playerEnergy < 60){
@@ -796,7 +796,7 @@ public partial class GameScreen : GameBase
 
 	public void AbilityCastQueen()
 	{
-		if(IsTransactionHappening()) {
+		if(IsTransactionHappening() || currentGameState != GameState.playingPlayer) {
 			return;
 		}
 		if(playerEnergy < 100){
@@ -894,7 +894,7 @@ public partial class GameScreen : GameBase
 
 	public void AbilityCastVertSpell()
 	{
-		if(IsTransactionHappening()) {
+		if(IsTransactionHappening() || currentGameState != GameState.playingPlayer) {
 			return;
 		}
 		if(playerEnergy < 20){

@@ -86,7 +86,7 @@ public partial class GameUI : MenuBase{
 	public void ShowGameOverMessage(int finalLevel)
 	{
 		ccGameOver.Show();
-		lblGameOver.Text = $"Sadly you died,\nbut you reached level {finalLevel}!\nBetter luck next time!\n\nPress [R] to to start again\nor click [Esc] to go to the menu.";
+		lblGameOver.Text = $"Sadly you died,\nbut you reached level {finalLevel}!\nBetter luck next time!\n\nPress [R] to start again\nor click [Esc] to go to the menu.";
 	}
 
 	//----------------------------------------------------
