@@ -2,6 +2,8 @@
 // what would be seen is kept in Visible, Position, Modulate and Text, which the `tree` command prints;
 // particles and sounds print one line each instead.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Godot;
 
@@ -99,7 +101,10 @@ public enum MouseButton { None = 0, Left = 1, Right = 2 }
 public class InputEvent
 {
     public bool Pressed { get; init; }
+    // The actions bound to the event's key.
+    internal IReadOnlyCollection<string> Actions { get; init; } = [];
     public bool IsPressed() => Pressed;
+    public bool IsActionPressed(string action) => Pressed && Actions.Contains(action);
 }
 
 public class InputEventMouseButton : InputEvent

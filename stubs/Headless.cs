@@ -1,7 +1,8 @@
 // Stand-in for the Godot engine (not Godot's code): the headless start. It reads src/project.godot,
 // makes the autoloads and the main scene, runs frames of 1/60 s and takes commands, one a line, in
 // place of the keyboard, the pointer and the screen:
-//   key NAME            a letter, Escape or Enter: the actions bound to it fire for one frame
+//   key NAME...         a letter, Escape or Enter: the actions bound to it fire for one frame;
+//                       several keys are pressed in the same frame, one input event each
 //   click PATH [right]  the first Area2D or Control at or under PATH is clicked (one frame)
 //   hover PATH          mouse_entered on the first Area2D at or under PATH (one frame)
 //   leave PATH          mouse_exited on it (one frame)
@@ -110,10 +111,10 @@ public static class Headless
         catch (Exception e) { GD.PrintErr(e.GetType().Name + ": " + e.Message + "\n" + e.StackTrace); }
     }
 
-    // One frame: input, _Input on every node, _PhysicsProcess, _Process, animations, then the frame's end.
-    private static void RunFrame(InputEvent inputEvent = null, Action pointer = null)
+    // One frame: input, _Input on every node for each event, _PhysicsProcess, _Process, animations, then the frame's end.
+    private static void RunFrame(IEnumerable<InputEvent> inputEvents = null, Action pointer = null)
     {
-        if (inputEvent != null)
+        foreach (InputEvent inputEvent in inputEvents ?? [])
             ForEachNode(node => node._Input(inputEvent));
         pointer?.Invoke();
         ForEachNode(node => node._PhysicsProcess(FrameTime));
@@ -147,8 +148,8 @@ public static class Headless
             return;
         switch (words[0])
         {
-            case "key" when words.Length == 2:
-                PressKey(words[1]);
+            case "key" when words.Length >= 2:
+                PressKeys(words.Skip(1));
                 break;
             case "click" when words.Length == 2 || words.Length == 3 && words[2] == "right":
                 var click = new InputEventMouseButton { ButtonIndex = words.Length == 3 ? MouseButton.Right : MouseButton.Left, Pressed = true };
@@ -184,21 +185,25 @@ public static class Headless
         }
     }
 
-    private static void PressKey(string name)
+    private static void PressKeys(IEnumerable<string> names)
     {
-        long code = name.Length == 1 && char.IsAsciiLetter(name[0]) ? char.ToUpperInvariant(name[0])
-            : name.Equals("Escape", StringComparison.OrdinalIgnoreCase) ? KeyEscape
-            : name.Equals("Enter", StringComparison.OrdinalIgnoreCase) ? KeyEnter
-            : -1;
-        if (code < 0)
+        var keyEvents = new List<InputEvent>();
+        foreach (string name in names)
         {
-            GD.PrintErr("Unknown key: " + name);
-            return;
+            long code = name.Length == 1 && char.IsAsciiLetter(name[0]) ? char.ToUpperInvariant(name[0])
+                : name.Equals("Escape", StringComparison.OrdinalIgnoreCase) ? KeyEscape
+                : name.Equals("Enter", StringComparison.OrdinalIgnoreCase) ? KeyEnter
+                : -1;
+            if (code < 0)
+            {
+                GD.PrintErr("Unknown key: " + name);
+                return;
+            }
+            var actions = actionKeys.Where(a => a.key == code).Select(a => a.action).ToList();
+            JustPressed.UnionWith(actions);
+            keyEvents.Add(new InputEvent { Pressed = true, Actions = actions });
         }
-        foreach (var (action, key) in actionKeys)
-            if (key == code)
-                JustPressed.Add(action);
-        RunFrame(new InputEvent { Pressed = true });
+        RunFrame(keyEvents);
     }
 
     private static Node Find(string path)
@@ -219,7 +224,7 @@ public static class Headless
             GD.PrintErr("Nothing to point at under: " + path);
             return;
         }
-        RunFrame(inputEvent, () =>
+        RunFrame(inputEvent == null ? null : [inputEvent], () =>
         {
             if (target is Area2D area)
                 onArea(area);

@@ -63,6 +63,8 @@ public class ScreenTests
         Assert.EndsWith("audio bus 1 muted: True\nsound: SFXUIClick on bus SFX\n", play.Do("key M"));
         Assert.Contains("audio bus 1 muted: False", play.Do("key M"));
         Assert.Contains("audio bus 2 muted: True", play.Do("key N"));
+        // Pressed in the same frame, each key toggles its own bus once.
+        Assert.Matches("^audio bus 1 muted: True\n.*\naudio bus 2 muted: False\n.*\n$", play.Do("key M N"));
     }
 
     [Fact]

@@ -26,12 +26,12 @@ public partial class GlobalStateBase : Godot.Node
 
 	public override void _Input(InputEvent inputEvent)
 	{
-		if (Input.IsActionJustPressed(_InputMuteMusic))
+		if (inputEvent.IsActionPressed(_InputMuteMusic))
 		{
 			sb.EmitSignal(SignalBusBase.snToggleMusic);
 			sb.EmitSignal(SignalBusBase.snPlayAudio, AudioMasterBase.AE_UI_CLICK, new Godot.Collections.Dictionary<string, string>());
 		}
-		if (Input.IsActionJustPressed(_InputMuteSounds))
+		if (inputEvent.IsActionPressed(_InputMuteSounds))
 		{
 			sb.EmitSignal(SignalBusBase.snToggleSound);
 			sb.EmitSignal(SignalBusBase.snPlayAudio, AudioMasterBase.AE_UI_CLICK, new Godot.Collections.Dictionary<string, string>());
