@@ -199,10 +199,10 @@ public static class Headless
                 GD.PrintErr("Unknown key: " + name);
                 return;
             }
-            var actions = actionKeys.Where(a => a.key == code).Select(a => a.action).ToList();
-            JustPressed.UnionWith(actions);
-            keyEvents.Add(new InputEvent { Pressed = true, Actions = actions });
+            keyEvents.Add(new InputEvent { Pressed = true, Actions = actionKeys.Where(a => a.key == code).Select(a => a.action).ToList() });
         }
+        foreach (InputEvent keyEvent in keyEvents)
+            JustPressed.UnionWith(keyEvent.Actions);
         RunFrame(keyEvents);
     }
 
