@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine (not Godot's code): engine, clock, input, window.
 using System.Diagnostics;
+using System.Linq;
 
 namespace Godot;
 
@@ -19,7 +20,7 @@ public static class Time
 public static class Input
 {
     // True in the frame in which a key bound to the action was pressed.
-    public static bool IsActionJustPressed(string action) => Headless.JustPressed.Contains(action);
+    public static bool IsActionJustPressed(string action) => Headless.FrameEvents.Any(e => e.IsActionPressed(action));
 }
 
 public static class DisplayServer

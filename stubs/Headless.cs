@@ -27,7 +27,7 @@ public static class Headless
 
     public static TextWriter Out = Console.Out;
     public static int ErrorCount;
-    internal static readonly HashSet<string> JustPressed = new();
+    internal static IReadOnlyList<InputEvent> FrameEvents = [];
     internal static Vector2I WindowSize;
     internal static string WindowTitle = "";
     private static string projectDir;
@@ -52,7 +52,7 @@ public static class Headless
     {
         Out = output;
         ErrorCount = 0;
-        JustPressed.Clear();
+        FrameEvents = [];
         actionKeys.Clear();
         GD.ClearCache();
         projectDir = null;
@@ -112,16 +112,17 @@ public static class Headless
     }
 
     // One frame: input, _Input on every node for each event, _PhysicsProcess, _Process, animations, then the frame's end.
-    private static void RunFrame(IEnumerable<InputEvent> inputEvents = null, Action pointer = null)
+    private static void RunFrame(IReadOnlyList<InputEvent> inputEvents = null, Action pointer = null)
     {
-        foreach (InputEvent inputEvent in inputEvents ?? [])
+        FrameEvents = inputEvents ?? [];
+        foreach (InputEvent inputEvent in FrameEvents)
             ForEachNode(node => node._Input(inputEvent));
         pointer?.Invoke();
         ForEachNode(node => node._PhysicsProcess(FrameTime));
         ForEachNode(node => node._Process(FrameTime));
         ForEachNode(node => node.EngineProcess(FrameTime));
 
-        JustPressed.Clear();
+        FrameEvents = [];
         foreach (Node node in tree.queuedFree.ToArray())
             node.Free();
         tree.queuedFree.Clear();
@@ -201,8 +202,6 @@ public static class Headless
             }
             keyEvents.Add(new InputEvent { Pressed = true, Actions = actionKeys.Where(a => a.key == code).Select(a => a.action).ToList() });
         }
-        foreach (InputEvent keyEvent in keyEvents)
-            JustPressed.UnionWith(keyEvent.Actions);
         RunFrame(keyEvents);
     }
 
