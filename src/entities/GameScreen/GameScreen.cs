@@ -38,10 +38,10 @@ public partial class GameScreen : GameBase
 	private Color cHighlightStrong = new Color(1.0f,0.2f,0.3f,1.0f);
 	private Color cHighlightWeak = new Color(0.6f,0.4f,0.9f,1.0f);
 
-	private Color cAttachHighlightMelee = new Color(50f/255,78f/255,1.0f,1.0f);
-	private Color cAttachHighlightRanged = new Color(255f/255,193f/255,86f/255,1.0f);
-	private Color cAttachHighlightBomb = new Color(0,124f/255,33f/255,1.0f);
-	private Color cAttachHighlightMagic = new Color(246f/255,89f/255,1.0f,1.0f);
+	private Color cAttackHighlightMelee = new Color(50f/255,78f/255,1.0f,1.0f);
+	private Color cAttackHighlightRanged = new Color(255f/255,193f/255,86f/255,1.0f);
+	private Color cAttackHighlightBomb = new Color(0,124f/255,33f/255,1.0f);
+	private Color cAttackHighlightMagic = new Color(246f/255,89f/255,1.0f,1.0f);
 
 	int[][] zLevels = new int[3][]{
 		new int[]{0, 2, 1},
@@ -162,32 +162,32 @@ public partial class GameScreen : GameBase
 		explosionParticles[1] = new Explosion[gridXSize, gridYSize];
 		explosionParticles[2] = new Explosion[gridXSize, gridYSize];
 
-		int tileSizeWithPadding = gridXSize*tileSizePx;
-		int halfGridSizePx = tileSizeWithPadding/2;
+		int totalGroundSizeWithPaddingW = gridXSize*tileSizePx;
+		int halfGridSizePx = totalGroundSizeWithPaddingW/2;
 		int totalGroundSizeWithPaddingH = gridYSize*tileSizePx;
 
 		int initialLevelXAdvanceH = tileSizePx/2;
 
-		int[]levelsXStart = new int[3]{-(tileSizeWithPadding+halfGridSizePx+fieldSpace)+initialLevelXAdvanceH, -halfGridSizePx+initialLevelXAdvanceH, halfGridSizePx+fieldSpace+initialLevelXAdvanceH};
+		int[]levelsXStart = new int[3]{-(totalGroundSizeWithPaddingW+halfGridSizePx+fieldSpace)+initialLevelXAdvanceH, -halfGridSizePx+initialLevelXAdvanceH, halfGridSizePx+fieldSpace+initialLevelXAdvanceH};
 		int levelsYStart = -(totalGroundSizeWithPaddingH/2)+tileSizePx/2;
 
 		for(var l = 0; l < 3; l++)
 		{
-			for(var y = 0; y < gridXSize; y++)
+			for(var x = 0; x < gridXSize; x++)
 			{
-				for(var x = 0; x < gridYSize; x++)
+				for(var y = 0; y < gridYSize; y++)
 				{
 					GroundTile newTile = fieldTile.Instantiate() as GroundTile;
-					newTile.Setup(y, x, l, this);
-					groundTiles[l][y, x] = newTile;
+					newTile.Setup(x, y, l, this);
+					groundTiles[l][x, y] = newTile;
 					fieldHolder.AddChild(newTile);
-					newTile.Position = new Vector2(levelsXStart[l]+tileSizePx*y, levelsYStart+tileSizePx*x);
+					newTile.Position = new Vector2(levelsXStart[l]+tileSizePx*x, levelsYStart+tileSizePx*y);
 
 					Explosion newExplosion = explosionTile.Instantiate() as Explosion;
 					newExplosion.Setup(this);
-					explosionParticles[l][y,x] = newExplosion;
+					explosionParticles[l][x,y] = newExplosion;
 					explosionHolder.AddChild(newExplosion);
-					newExplosion.Position = new Vector2(levelsXStart[l]+tileSizePx*y, levelsYStart+tileSizePx*x);
+					newExplosion.Position = new Vector2(levelsXStart[l]+tileSizePx*x, levelsYStart+tileSizePx*y);
 				}
 			}
 		}
@@ -980,13 +980,13 @@ public partial class GameScreen : GameBase
 		currentGameState = GameState.playingEnemy;
 		CalculateEnemyMovement();
 
-		var dataTransaction1 = new List<UnitTransaction>();
-		var uniTransaction1 = new List<UnitTransaction>();
-		var meleeAttFix = new List<UnitTransaction>();
+		var actions = new List<UnitTransaction>();
+		var meleeDamageActions = new List<UnitTransaction>();
+		var meleeReturnActions = new List<UnitTransaction>();
 
-		dataTransaction1.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
+		actions.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
 		}));
-		unitTransactions.Add(dataTransaction1);
+		unitTransactions.Add(actions);
 
 		var rangedAttackCount = 0;
 		foreach(Enemy cE in currentEnemies){
@@ -1012,13 +1012,13 @@ public partial class GameScreen : GameBase
 		if(rangedAttackCount > 0){
 			sb.EmitSignal(SignalBusBase.snPlayAudio, "SFXHittingPlayer", new Godot.Collections.Dictionary<string, string>(){});
 			PlayerTakeDamage(rangedAttackCount);
-			dataTransaction1 = new List<UnitTransaction>();
-			dataTransaction1.Add(new UnitTransaction(pUnits[0], pUnits[0].Position, pUnits[0].Position, 0.4f));
-			unitTransactions.Add(dataTransaction1);
+			actions = new List<UnitTransaction>();
+			actions.Add(new UnitTransaction(pUnits[0], pUnits[0].Position, pUnits[0].Position, 0.4f));
+			unitTransactions.Add(actions);
 		}
 
 		// Melee Attacks
-		dataTransaction1 = new List<UnitTransaction>();
+		actions = new List<UnitTransaction>();
 		foreach(Enemy cE in currentEnemies){
 			if(cE.isDead){
 				continue;
@@ -1026,52 +1026,52 @@ public partial class GameScreen : GameBase
 			if(cE.plannedAction == PlannedMove.MeleeAttack){
 				Vector2 dir = groundTiles[cE.posZ][playerXPos, playerYPos].Position-cE.Position;
 				Vector2 endPos = cE.Position+dir/2;
-				dataTransaction1.Add(new UnitTransaction(cE, cE.Position, endPos, 0.2f));
-				meleeAttFix.Add(new UnitTransaction(cE, endPos, cE.Position, 0.2f));
+				actions.Add(new UnitTransaction(cE, cE.Position, endPos, 0.2f));
+				meleeReturnActions.Add(new UnitTransaction(cE, endPos, cE.Position, 0.2f));
 			}
 		}
-		if(dataTransaction1.Count != 0){
-			unitTransactions.Add(dataTransaction1);
+		if(actions.Count != 0){
+			unitTransactions.Add(actions);
 
-			int hpToRemove = dataTransaction1.Count;
-			uniTransaction1.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
+			int hpToRemove = actions.Count;
+			meleeDamageActions.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
 				sb.EmitSignal(SignalBusBase.snPlayAudio, "SFXHittingPlayer", new Godot.Collections.Dictionary<string, string>(){});
 				PlayerTakeDamage(hpToRemove);
 			}));
 		}
 		
-		if(uniTransaction1.Count != 0){
-			unitTransactions.Add(uniTransaction1);
+		if(meleeDamageActions.Count != 0){
+			unitTransactions.Add(meleeDamageActions);
 		}
-		if(meleeAttFix.Count != 0){
-			unitTransactions.Add(meleeAttFix);
+		if(meleeReturnActions.Count != 0){
+			unitTransactions.Add(meleeReturnActions);
 		}
 		
-		dataTransaction1 = new List<UnitTransaction>();
+		actions = new List<UnitTransaction>();
 		foreach(Enemy cE in currentEnemies){
 			if(cE.isDead){
 				continue;
 			}
 			if(cE.plannedAction == PlannedMove.Moving){
-				dataTransaction1.Add(new UnitTransaction(cE, groundTiles[cE.posZ][cE.posX,cE.posY].Position, groundTiles[cE.fPosZ][cE.fPosX,cE.fPosY].Position, 0.4f));
+				actions.Add(new UnitTransaction(cE, groundTiles[cE.posZ][cE.posX,cE.posY].Position, groundTiles[cE.fPosZ][cE.fPosX,cE.fPosY].Position, 0.4f));
 				cE.posX = cE.fPosX;
 				cE.posY = cE.fPosY;
 				cE.posZ = cE.fPosZ;
 			}
 		}
-		if(dataTransaction1.Count != 0){
+		if(actions.Count != 0){
 			sb.EmitSignal(SignalBusBase.snPlayAudio, "SFXMovingEnemy", new Godot.Collections.Dictionary<string, string>(){});
-			unitTransactions.Add(dataTransaction1);
+			unitTransactions.Add(actions);
 		}
 
-		dataTransaction1 = new List<UnitTransaction>();
-		dataTransaction1.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
+		actions = new List<UnitTransaction>();
+		actions.Add(new UnitTransaction((Node2D node, double transitionLevel) => {
 			ClearOldEnemyState();
 			if(currentGameState != GameState.gameOver){
 				currentGameState = GameState.playingPlayer;
 			}
 		}));
-		unitTransactions.Add(dataTransaction1);
+		unitTransactions.Add(actions);
 	}
 
 	private void PlayerTakeDamage(int dmgCount)
@@ -1234,9 +1234,9 @@ public partial class GameScreen : GameBase
 				if(zLevels[aZ][eIdx] == zLevels[tZ][pHIdx]){
 					bool canAttack = true;
 					for(int stepIdx = 1; stepIdx < maxDelta; stepIdx++){
-						int pZ = aX + dirX * stepIdx;
+						int pX = aX + dirX * stepIdx;
 						int pY = aY + dirY * stepIdx;
-						if(!isTileFree(pZ, pY, zLevels[aZ][eIdx], 1, false, false, false)){
+						if(!isTileFree(pX, pY, zLevels[aZ][eIdx], 1, false, false, false)){
 							// Dont allow attacking if trying to go through an enemy or rock
 							canAttack = false;
 						}
@@ -1387,7 +1387,7 @@ public partial class GameScreen : GameBase
 
 										if(newX >= 0 && newX < gridXSize && newY >= 0 && newY < gridYSize){
 											GroundTile cT2 = groundTiles[zLevels[cE.posZ][cLevelIdx]][newX, newY];
-											cT2.ShowAttackIndicator(cAttachHighlightMelee);
+											cT2.ShowAttackIndicator(cAttackHighlightMelee);
 											cT2.UpdateVisualization();
 										}
 									}
@@ -1408,7 +1408,7 @@ public partial class GameScreen : GameBase
 										if(newX >= 0 && newX < gridXSize && newY >= 0 && newY < gridYSize){
 											if(dX == 0 || dY == 0 || Math.Abs(dX) == Math.Abs(dY)){
 												GroundTile cT2 = groundTiles[zLevels[cE.posZ][cLevelIdx]][newX, newY];
-												cT2.ShowAttackIndicator(cAttachHighlightRanged);
+												cT2.ShowAttackIndicator(cAttackHighlightRanged);
 												cT2.UpdateVisualization();
 											}
 										}
