@@ -26,9 +26,9 @@ public partial class GameUI : MenuBase{
 
 	private Button btnSkipTurn;
 	private Button btnVertSpell;
-	private Button btncross;
-	private Button btnDiog;
-	private Button btnqueen;
+	private Button btnCross;
+	private Button btnDiagonals;
+	private Button btnQueen;
 
 	private CenterContainer ccGameOver;
 
@@ -54,15 +54,15 @@ public partial class GameUI : MenuBase{
 
 		btnSkipTurn = GetNode<Button>("%btnSkip");
 		btnVertSpell = GetNode<Button>("%btnVertBlast");
-		btncross = GetNode<Button>("%btnVertBlast2");
-		btnDiog = GetNode<Button>("%btnVertBlast3");
-		btnqueen = GetNode<Button>("%btnVertBlast4");
+		btnCross = GetNode<Button>("%btnVertBlast2");
+		btnDiagonals = GetNode<Button>("%btnVertBlast3");
+		btnQueen = GetNode<Button>("%btnVertBlast4");
 
 		btnSkipTurn.Pressed += () => { gameScreen?.AbilitySkipTurn(); };
 		btnVertSpell.Pressed += () => { gameScreen?.AbilityCastVertSpell(); };
-		btncross.Pressed += () => { gameScreen?.AbilityCastCross(); };
-		btnDiog.Pressed += () => { gameScreen?.AbilityCastDiagonals(); };
-		btnqueen.Pressed += () => { gameScreen?.AbilityCastQueen(); };
+		btnCross.Pressed += () => { gameScreen?.AbilityCastCross(); };
+		btnDiagonals.Pressed += () => { gameScreen?.AbilityCastDiagonals(); };
+		btnQueen.Pressed += () => { gameScreen?.AbilityCastQueen(); };
 
 		ccGameOver = GetNode<CenterContainer>("mcRoot/ccGameOver");
 		ccGameOver.Hide();
