@@ -438,7 +438,7 @@ public partial class GameScreen : GameBase
 			return;
 		}
 
-		if(Input.IsActionJustPressed("reset") && currentGameState == GameState.gameOver){
+		if(Input.IsActionJustPressed(GlobalState._InputReset) && currentGameState == GameState.gameOver){
 			currentGameState = GameState.loading;
 			gameUI.HideGameOver();
 			currentGameLevel = 1;
@@ -447,11 +447,11 @@ public partial class GameScreen : GameBase
 			SetupLevel(currentGameLevel);
 			currentGameState = GameState.playingPlayer;
 			return;
-		} else if(Input.IsActionJustPressed("openMenu")){
+		} else if(Input.IsActionJustPressed(GlobalState._InputOpenMenu)){
 			waitingForExitFade = true;
 			fader.FadeOut(Fader.FadeType.Vertical, 1.0f, () => {
 				GD.Print("Game Exit Fade");
-				sb.EmitSignal(SignalBusBase.snPlayAudio, "SFXUIOpenWindow", new Godot.Collections.Dictionary<string, string>(){});
+				sb.EmitSignal(SignalBusBase.snPlayAudio, AudioMasterBase.AE_UI_OPEN_WINDOW, new Godot.Collections.Dictionary<string, string>(){});
 				gs.GoToMenu();
 			});
 		}
@@ -1090,7 +1090,7 @@ public partial class GameScreen : GameBase
 
 	private void showGameOver()
 	{
-		sb.EmitSignal(SignalBusBase.snPlayAudio, "SFXGameLoss", new Godot.Collections.Dictionary<string, string>(){});
+		sb.EmitSignal(SignalBusBase.snPlayAudio, AudioMasterBase.AE_GAME_LOSS, new Godot.Collections.Dictionary<string, string>(){});
 		currentGameState = GameState.gameOver;
 		gameUI.ShowGameOverMessage(currentGameLevel);
 	}
